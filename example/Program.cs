@@ -1,4 +1,4 @@
-// Does the host's part: BepInEx loading the mods, the game building chests and asking for the nearby ones.
+// The host's part: BepInEx loading the mods, the game building chests and asking for nearby ones.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

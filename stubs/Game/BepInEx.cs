@@ -66,7 +66,7 @@ namespace BepInEx.Configuration
             {
                 var equals = line.IndexOf('=');
                 if (line.Trim().StartsWith("[")) section = line.Trim().Trim('[', ']');
-                else if (equals > 0) _values[section + "." + line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
+                else if (equals > 0 && line[0] != '#') _values[section + "." + line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
             }
         }
 
